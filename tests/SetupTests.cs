@@ -45,27 +45,31 @@ namespace SelmeNex.Tests
                 return Process.Start(psi);
             }
 
-            // Everything before the final Console.ReadKey, which throws on redirected input.
-            public string Setup(string input, string path = null)
+            // Everything the setup program prints before the final Console.ReadKey, which throws on
+            // redirected input.
+            public string Setup(string input, string path = null) =>
+                Finish(Start(Path.Combine(AppContext.BaseDirectory, "BrinoTiaSetup"), "", path), input);
+
+            public string Run(string script) =>
+                Finish(Start(Path.Combine(Stubs, "powershell.exe"), $"-NoProfile -File \"{Path.Combine(AgentDir, script)}\""), "");
+
+            static string Finish(Process p, string input)
             {
-                using var p = Start(Path.Combine(AppContext.BaseDirectory, "BrinoTiaSetup"), "", path);
-                p.StandardInput.Write(input);
-                p.StandardInput.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output;
+                using (p)
+                {
+                    p.StandardInput.Write(input);
+                    p.StandardInput.Close();
+                    string output = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                    return output;
+                }
             }
 
-            public string Run(string script)
+            public int AgentPid()
             {
-                using var p = Start(Path.Combine(Stubs, "powershell.exe"), $"-NoProfile -File \"{Path.Combine(AgentDir, script)}\"");
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output;
+                string file = Path.Combine(AgentDir, "agent.pid");
+                return File.Exists(file) && int.TryParse(File.ReadAllText(file), out int id) ? id : 0;
             }
-
-            public int AgentPid() =>
-                int.TryParse(File.Exists(Path.Combine(AgentDir, "agent.pid")) ? File.ReadAllText(Path.Combine(AgentDir, "agent.pid")) : "", out int id) ? id : 0;
 
             public bool AgentRunning() => Processes().Contains(AgentPid());
 
