@@ -97,10 +97,13 @@ namespace SelmeNex.Tests
 
             public Server() => Url = "http://127.0.0.1:" + process.StandardOutput.ReadLine();
 
-            public JsonElement? Heartbeat(string pin)
+            public void WaitForHeartbeat(string pin, string token, string agent)
             {
-                var monitor = JsonDocument.Parse(http.GetStringAsync($"{Url}/api/monitors/{Uri.EscapeDataString(pin)}").Result).RootElement;
-                return monitor.GetProperty("heartbeat").ValueKind == JsonValueKind.Null ? null : monitor.GetProperty("heartbeat");
+                JsonElement heartbeat = default;
+                WaitFor(() => (heartbeat = JsonDocument.Parse(http.GetStringAsync($"{Url}/api/monitors/{Uri.EscapeDataString(pin)}").Result)
+                    .RootElement.GetProperty("heartbeat")).ValueKind != JsonValueKind.Null, "heartbeat");
+                Assert.Equal(token, heartbeat.GetProperty("token").GetString());
+                Assert.Equal(agent, heartbeat.GetProperty("agent").GetString());
             }
 
             public void Queue(string pin, string command) =>
@@ -137,9 +140,7 @@ namespace SelmeNex.Tests
             string config = File.ReadAllText(Path.Combine(box.AgentDir, "agent.config.ps1"));
             Assert.Contains($"$ServerBaseUrl = '{server.Url}'\n$MonitorPin = 'O''Neil'\n$MonitorToken = 'tok'\n", config.Replace("\r", ""));
 
-            WaitFor(() => server.Heartbeat("O'Neil") != null, "heartbeat");
-            Assert.Equal("tok", server.Heartbeat("O'Neil").Value.GetProperty("token").GetString());
-            Assert.Equal("windows-companion-v1", server.Heartbeat("O'Neil").Value.GetProperty("agent").GetString());
+            server.WaitForHeartbeat("O'Neil", "tok", "windows-companion-v1");
             Assert.Equal($"--new-window {server.Url}/player/O'Neil\n", File.ReadAllText(Path.Combine(box.Home, "msedge.log")));
             string status = box.Run("status.ps1");
             Assert.Contains("Tarea programada: registrada", status);
@@ -176,9 +177,7 @@ namespace SelmeNex.Tests
                 "$NodeExe = 'node'\n$BrowserExe = 'msedge'\n$PollMs = 200\n$HeartbeatMs = 200\n$AgentName = 'test-agent'\n");
             box.Start(Path.Combine(Stubs, "powershell.exe"), $"-NoProfile -File \"{Path.Combine(box.AgentDir, "run-agent.ps1")}\"");
 
-            WaitFor(() => server.Heartbeat("42") != null, "heartbeat");
-            Assert.Equal("tok", server.Heartbeat("42").Value.GetProperty("token").GetString());
-            Assert.Equal("test-agent", server.Heartbeat("42").Value.GetProperty("agent").GetString());
+            server.WaitForHeartbeat("42", "tok", "test-agent");
             string browser = Path.Combine(box.Home, "msedge.log");
             WaitFor(() => File.Exists(browser), "player opened");
             server.Queue("42", "{\"type\":\"open\",\"url\":\"http://example.test/a\"}");
