@@ -66,10 +66,11 @@ namespace SelmeNex
             if (Directory.Exists(targetDir))
             {
                 string uninstallScript = Path.Combine(targetDir, "uninstall-autostart.ps1");
+                string uninstallOutput = "";
                 if (File.Exists(uninstallScript))
                 {
                     Console.WriteLine("Removiendo tareas programadas y accesos directos...");
-                    RunPowerShellScript(uninstallScript);
+                    uninstallOutput = RunPowerShellScript(uninstallScript);
                 }
 
                 // Finalizar procesos
@@ -81,6 +82,13 @@ namespace SelmeNex
                     // Recursive delete; if a file is still locked, the error is reported as a
                     // warning and the remaining files may stay behind.
                     Directory.Delete(targetDir, true);
+                    if (uninstallOutput.StartsWith("Error (") || uninstallOutput.StartsWith("Excepcion al ejecutar PowerShell"))
+                    {
+                        Console.ForegroundColor = ConsoleColor.Red;
+                        Console.WriteLine("Advertencia: Las tareas programadas pueden seguir registradas: " + uninstallOutput);
+                        Console.ResetColor();
+                        return;
+                    }
                     Console.ForegroundColor = ConsoleColor.Green;
                     Console.WriteLine("Desinstalacion completa con exito.");
                     Console.ResetColor();
@@ -102,9 +110,11 @@ namespace SelmeNex
         {
             try
             {
-                // Kills every node.exe on the machine, not only the agent's, and the exit code is
-                // ignored; a failure to launch taskkill is swallowed so uninstall continues.
-                ProcessStartInfo psi = new ProcessStartInfo("taskkill", "/f /im node.exe");
+                // Ends only the agent named in agent.pid, which the uninstall script removes once it
+                // has stopped it; a missing pid file or a failure to launch taskkill is swallowed
+                // so uninstall continues, and the exit code is ignored.
+                int agentPid = int.Parse(File.ReadAllText(Path.Combine(targetDir, "agent.pid")).Trim());
+                ProcessStartInfo psi = new ProcessStartInfo("taskkill", "/f /pid " + agentPid);
                 psi.CreateNoWindow = true;
                 psi.UseShellExecute = false;
                 using (Process p = Process.Start(psi))
@@ -275,6 +285,13 @@ namespace SelmeNex
             string autoInstallPath = Path.Combine(targetDir, "install-autostart.ps1");
             string output = RunPowerShellScript(autoInstallPath);
             Console.WriteLine(output);
+            if (output.StartsWith("Error (") || output.StartsWith("Excepcion al ejecutar PowerShell"))
+            {
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.WriteLine("No se pudo registrar el autoarranque del agente.");
+                Console.ResetColor();
+                return;
+            }
 
             Console.ForegroundColor = ConsoleColor.Green;
             Console.WriteLine("\n==================================================");
@@ -356,8 +373,8 @@ namespace SelmeNex
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo("msiexec.exe", $"/i \"{msiPath}\" /qn /norestart");
-                // Shell execute lets msiexec request elevation through UAC; the exit code is not
-                // checked, so a cancelled or failed install still returns true.
+                // Shell execute lets msiexec request elevation through UAC; a cancelled or failed
+                // install exits nonzero, while 3010 means installed with a restart pending.
                 psi.UseShellExecute = true;
                 using (Process p = Process.Start(psi))
                 {
@@ -365,7 +382,7 @@ namespace SelmeNex
                     // Gives the installer a moment to finish after msiexec exits. PATH changes
                     // reach only new processes, so this session may still not find node.
                     System.Threading.Thread.Sleep(3000);
-                    return true;
+                    return p.ExitCode == 0 || p.ExitCode == 3010;
                 }
             }
             catch (Exception ex)
@@ -427,9 +444,8 @@ namespace SelmeNex
                     string stdErr = stdErrTask.Result;
                     if (p.ExitCode != 0)
                     {
-                        // A nonzero exit code is reported as text, not thrown, so callers keep
-                        // going; the caller in InstallAgent prints it and still shows the success
-                        // banner.
+                        // A nonzero exit code is reported as text, not thrown; the callers print it
+                        // and show no success banner.
                         return $"Error ({p.ExitCode}): " + stdErr + "\n" + stdOut;
                     }
                     return stdOut;

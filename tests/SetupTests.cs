@@ -160,6 +160,7 @@ namespace SelmeNex.Tests
 
             output = box.Setup("2\n");
             Assert.Contains("Desinstalacion completa con exito.", output);
+            Assert.DoesNotContain("/im node.exe", output);
             Assert.False(Directory.Exists(box.AgentDir));
             Assert.Empty(Directory.GetFiles(Path.Combine(box.Home, "schtasks")));
             WaitFor(() => box.Processes().Length == 0, "nothing left running");
