@@ -82,7 +82,7 @@ namespace SelmeNex
                     // Recursive delete; if a file is still locked, the error is reported as a
                     // warning and the remaining files may stay behind.
                     Directory.Delete(targetDir, true);
-                    if (uninstallOutput.StartsWith("Error (") || uninstallOutput.StartsWith("Excepcion al ejecutar PowerShell"))
+                    if (ScriptFailed(uninstallOutput))
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
                         Console.WriteLine("Advertencia: Las tareas programadas pueden seguir registradas: " + uninstallOutput);
@@ -285,7 +285,7 @@ namespace SelmeNex
             string autoInstallPath = Path.Combine(targetDir, "install-autostart.ps1");
             string output = RunPowerShellScript(autoInstallPath);
             Console.WriteLine(output);
-            if (output.StartsWith("Error (") || output.StartsWith("Excepcion al ejecutar PowerShell"))
+            if (ScriptFailed(output))
             {
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine("No se pudo registrar el autoarranque del agente.");
@@ -455,6 +455,12 @@ namespace SelmeNex
             {
                 return "Excepcion al ejecutar PowerShell: " + ex.Message;
             }
+        }
+
+        static bool ScriptFailed(string output)
+        {
+            // True for the two failure texts that RunPowerShellScript returns.
+            return output.StartsWith("Error (") || output.StartsWith("Excepcion al ejecutar PowerShell: ");
         }
     }
 }
